@@ -64,6 +64,14 @@ test_resume() {
         grep -q "\"GET /ABA_build.7z HTTP/1.1\" 206 $((size - size / 2)) " "$srv/access.log"
 }
 
+# .part от прежнего, большего архива: установщик качает заново
+test_stale_part() {
+    serve "$t/good.7z"
+    mkdir -p "$d"
+    head -c $((size + 1000)) /dev/urandom > "$d/ABA_build.7z.part"
+    quiet && last_is "RESULT OK" && installed
+}
+
 test_broken_archive() {
     serve "$t/good.7z"
     printf 'XXXXXXXXXXXXXXXX' | dd of="$srv/ABA_build.7z" bs=1 seek=$((size / 2)) conv=notrunc 2>/dev/null
@@ -109,7 +117,7 @@ test_window() {
 
 passed=0
 failed=0
-for name in quiet_install resume broken_archive no_game_exe no_server shot window; do
+for name in quiet_install resume stale_part broken_archive no_game_exe no_server shot window; do
     d="$t/$name dir"
     if "test_$name"; then
         passed=$((passed + 1)); echo "ok   $name"
