@@ -276,7 +276,7 @@ class AbaSetup : Form
         while (!stop)
         {
             long have = File.Exists(part) ? new FileInfo(part).Length : 0;
-            if (total >= 0 && have > total) { File.Delete(part); have = 0; }   // архив на сервере сменился — качаем заново
+            if (total >= 0 && have > total) have = 0;   // архив на сервере сменился — качаем заново (FileMode.Create ниже)
             if (have >= total) return have == total;
             try
             {
