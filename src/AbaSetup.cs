@@ -325,7 +325,7 @@ class AbaSetup : Form
                     return false;
                 }
                 Status("Связь прервалась, повтор через 5 с…", ex.Message);
-                System.Threading.Thread.Sleep(5000);
+                Thread.Sleep(5000);
             }
         }
         return !stop && File.Exists(part) && new FileInfo(part).Length == total;
@@ -409,14 +409,14 @@ class AbaSetup : Form
             string lnk = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                 "ALL BOSS ARENA.lnk");
-            object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod,
+            object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod,
                                        null, shell, new object[] { lnk });
             Type st = sc.GetType();
-            st.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { exe });
-            st.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc,
+            st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { exe });
+            st.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc,
                             new object[] { Path.GetDirectoryName(exe) });
-            st.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { exe + ",0" });
-            st.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+            st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { exe + ",0" });
+            st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
         }
         catch { }
     }
